@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using CYTANIX.BS.Dev.Entity;
 using CYTANIX.BS.Dev.Services;
-using CYTANIX.DO.Abstractions;
 using CYTANIX.PF.Abstractions.Entity;
 using CYTANIX.PF.Utilities;
 using CYTANIX.PF.Utilities.Services;

@@ -16,8 +16,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 
 using CYTANIX.Abstractions.Utilities;
-using CYTANIX.BS.Dev.ViewModels.Request;
-using CYTANIX.PF.Abstractions.Attributes;
 using CYTANIX.PF.Abstractions.Consts;
 using CYTANIX.PF.Abstractions.Entity;
 using CYTANIX.PF.Abstractions.Enums;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using CYTANIX.DO.Entity;
 using CYTANIX.PF.Abstractions.Consts;
 using CYTANIX.PF.Abstractions.Entity;
 using CYTANIX.PF.Abstractions.Enums;

@@ -1,11 +1,9 @@
-using CYTANIX.DO.Entity;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using CYTANIX.PF.Abstractions.Consts;
 using CYTANIX.PF.Abstractions.Entity;
 using CYTANIX.PF.Abstractions.Exceptions;
-using CYTANIX.PF.Abstractions.Helper;
 using CYTANIX.PF.Abstractions.Interfaces;
 using CYTANIX.PF.Utilities.Services;
 

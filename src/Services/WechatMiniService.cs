@@ -8,7 +8,6 @@ using CYTANIX.PF.Abstractions.Enums;
 using CYTANIX.PF.Abstractions.Exceptions;
 using CYTANIX.PF.Abstractions.Interfaces;
 using CYTANIX.PF.Utilities;
-using CYTANIX.PF.Utilities.Helper;
 using CYTANIX.PF.Utilities.Services;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,25 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Newtonsoft.Json.Linq;
+
+namespace CYTANIX.PF.Utilities
+{
+    /// <summary>
+    /// 让 System.Text.Json（CAP 的消息序列化）按原样读写 Newtonsoft 的 JToken
+    /// </summary>
+    public class JTokenJsonConverter : JsonConverter<JToken>
+    {
+        public override bool CanConvert(Type typeToConvert) => typeof(JToken).IsAssignableFrom(typeToConvert);
+
+        public override JToken Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            using var document = JsonDocument.ParseValue(ref reader);
+            return JToken.Parse(document.RootElement.GetRawText());
+        }
+
+        public override void Write(Utf8JsonWriter writer, JToken value, JsonSerializerOptions options)
+        {
+            writer.WriteRawValue(value.ToString(Newtonsoft.Json.Formatting.None));
+        }
+    }
+}

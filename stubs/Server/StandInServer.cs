@@ -1,0 +1,24 @@
+// Stand-in: one program for the outside HTTP services the project calls (maps, Baidu AI and OCR,
+// WeChat, the hotel provider, SMS gateways). It listens on http://127.0.0.1:5080 unless --urls says otherwise.
+namespace Stubs.Server;
+
+public static class StandInServer
+{
+    public const string DefaultUrl = "http://127.0.0.1:5080";
+
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+        {
+            builder.WebHost.UseUrls(DefaultUrl);
+        }
+        var app = builder.Build();
+        return app;
+    }
+
+    public static void Main(string[] args)
+    {
+        Build(args).Run();
+    }
+}

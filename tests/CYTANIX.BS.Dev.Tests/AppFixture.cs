@@ -1,0 +1,74 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Stubs.Server;
+using Xunit;
+
+namespace CYTANIX.BS.Dev.Tests;
+
+/// <summary>
+/// The real Program over HTTP, with the stand-in server for the outside services on its own port.
+/// </summary>
+public class AppFixture : IAsyncLifetime
+{
+    public WebApplication StandIn { get; private set; }
+    public WebApplicationFactory<Program> Factory { get; private set; }
+    public HttpClient Client { get; private set; }
+
+    public async Task InitializeAsync()
+    {
+        StandIn = StandInServer.Build([]);
+        await StandIn.StartAsync();
+        Factory = new WebApplicationFactory<Program>();
+        Client = Factory.CreateClient();
+    }
+
+    public async Task DisposeAsync()
+    {
+        Factory.Dispose();
+        await StandIn.StopAsync();
+    }
+
+    public async Task<JObject> GetJsonAsync(string path)
+    {
+        return JObject.Parse(await Client.GetStringAsync(path));
+    }
+
+    /// <summary>
+    /// Content of the messages CAP stored as published under a name, newest first.
+    /// </summary>
+    public async Task<List<string>> PublishedAsync(string name, string contains)
+    {
+        var config = Factory.Services.GetRequiredService<IConfiguration>();
+        await using var connection = new NpgsqlConnection(config.GetConnectionString("Default"));
+        await connection.OpenAsync();
+        for (var i = 0; i < 50; i++)
+        {
+            await using var command = new NpgsqlCommand("select \"Content\" from cap.published where \"Name\" = @name and \"Content\" like @contains order by \"Added\" desc", connection);
+            command.Parameters.AddWithValue("name", name);
+            command.Parameters.AddWithValue("contains", "%" + contains + "%");
+            var rows = new List<string>();
+            await using (var reader = await command.ExecuteReaderAsync())
+            {
+                while (await reader.ReadAsync())
+                {
+                    rows.Add(reader.GetString(0));
+                }
+            }
+            if (rows.Count > 0)
+            {
+                return rows;
+            }
+            await Task.Delay(100);
+        }
+        return [];
+    }
+}
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<AppFixture>
+{
+}
