@@ -83,7 +83,30 @@ namespace CYTANIX.BS.Dev.Services
         private void SetPlaceTencent(PlaceResult pr, JObject jobject, ref List<PlaceInfo> pi)
         {
             pr.Success = true;
-
+            foreach (JObject jo in (jobject.SelectToken("data") as JArray))
+            {
+                var p = new PlaceInfo();
+                p.Name = jo.GetValue("title")?.ToString();
+                p.Address = jo.GetValue("address")?.ToString();
+                p.Telephone = jo.GetValue("tel")?.ToString();
+                p.Uid = jo.GetValue("id")?.ToString();
+                p.Lng = Convert.ToDouble(jo["location"]?["lng"]);
+                p.Lat = Convert.ToDouble(jo["location"]?["lat"]);
+                if (_mapService._coodType == "bd09")
+                {
+                    var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToBD09, p.Lng, p.Lat);
+                    p.Lng = lnglat.Lng;
+                    p.Lat = lnglat.Lat;
+                }
+                else if (_mapService._coodType == "wgs84")
+                {
+                    var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToWGS84, p.Lng, p.Lat);
+                    p.Lng = lnglat.Lng;
+                    p.Lat = lnglat.Lat;
+                }
+                p.DistanceTemp = Convert.ToInt32(jo.GetValue("_distance"));
+                pi.Add(p);
+            }
         }
         public PlaceService(IConfigurationBuilderProvider configurationBuilderService, MapService mapService, ILogger<PlaceService> logger, IConfiguration config, IHttpContextAccessor accessor, ICache cache, IHttpClientFactory httpClientFactory)
         {
@@ -162,6 +185,7 @@ namespace CYTANIX.BS.Dev.Services
             else if (provider == "tencent")
             {
                 SetPlaceTencent(result, json, ref placeInfos);
+                total = Convert.ToInt32((json.GetValue("count")?.ToString()));
             }
             var locationLng = lng;
             var locationLat = lat;

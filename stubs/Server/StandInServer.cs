@@ -14,7 +14,16 @@ public static class StandInServer
             builder.WebHost.UseUrls(DefaultUrl);
         }
         var app = builder.Build();
+        Maps.Map(app);
         return app;
+    }
+
+    /// <summary>
+    /// A data file beside the program, read anew on each call.
+    /// </summary>
+    public static System.Text.Json.Nodes.JsonObject ReadData(string name)
+    {
+        return System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", name))).AsObject();
     }
 
     public static void Main(string[] args)
