@@ -46,6 +46,7 @@ builder.Services.AddCap(x =>
     x.UsePostgreSql(builder.Configuration.GetConnectionString("Default"));
     x.UseInMemoryMessageQueue();
     x.JsonSerializerOptions.Converters.Add(new JTokenJsonConverter());
+    x.JsonSerializerOptions.Converters.Add(new ExceptionJsonConverter());
 });
 
 var app = builder.Build();

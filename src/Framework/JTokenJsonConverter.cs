@@ -23,3 +23,29 @@ namespace CYTANIX.PF.Utilities
         }
     }
 }
+
+namespace CYTANIX.PF.Utilities
+{
+    /// <summary>
+    /// 异常在消息里只写类型、消息与堆栈
+    /// </summary>
+    public class ExceptionJsonConverter : JsonConverter<Exception>
+    {
+        public override bool CanConvert(Type typeToConvert) => typeof(Exception).IsAssignableFrom(typeToConvert);
+
+        public override Exception Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            using var document = JsonDocument.ParseValue(ref reader);
+            return new Exception(document.RootElement.GetProperty("Message").GetString());
+        }
+
+        public override void Write(Utf8JsonWriter writer, Exception value, JsonSerializerOptions options)
+        {
+            writer.WriteStartObject();
+            writer.WriteString("Type", value.GetType().FullName);
+            writer.WriteString("Message", value.Message);
+            writer.WriteString("StackTrace", value.StackTrace);
+            writer.WriteEndObject();
+        }
+    }
+}

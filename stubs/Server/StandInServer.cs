@@ -6,6 +6,11 @@ public static class StandInServer
 {
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
+    /// <summary>
+    /// The path of every request received, in order.
+    /// </summary>
+    public static readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new();
+
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -14,7 +19,13 @@ public static class StandInServer
             builder.WebHost.UseUrls(DefaultUrl);
         }
         var app = builder.Build();
+        app.Use((context, next) =>
+        {
+            Requests.Enqueue(context.Request.Path.Value);
+            return next(context);
+        });
         Maps.Map(app);
+        WeChat.Map(app);
         return app;
     }
 

@@ -32,6 +32,8 @@ public class AppFixture : IAsyncLifetime
         await StandIn.StopAsync();
     }
 
+    public string ContentRoot => Factory.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().ContentRootPath;
+
     public async Task<JObject> GetJsonAsync(string path)
     {
         return JObject.Parse(await Client.GetStringAsync(path));
@@ -71,4 +73,26 @@ public class AppFixture : IAsyncLifetime
 [CollectionDefinition("app")]
 public class AppCollection : ICollectionFixture<AppFixture>
 {
+}
+
+/// <summary>
+/// A tenant's settings file written under the program's Config folder for one test, removed afterwards.
+/// </summary>
+public sealed class TemporaryTenant : IDisposable
+{
+    public string OwnerId { get; } = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
+
+    private readonly string _folder;
+
+    public TemporaryTenant(AppFixture app, string file, Func<string, string> json)
+    {
+        _folder = Path.Combine(app.ContentRoot, "Config", "Dev", OwnerId);
+        Directory.CreateDirectory(_folder);
+        File.WriteAllText(Path.Combine(_folder, file), json(OwnerId));
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(_folder, true);
+    }
 }
