@@ -263,9 +263,8 @@ namespace CYTANIX.BS.Dev.Services
             string clientIpHt = clientIp;
             if (!string.IsNullOrEmpty(clientIp))
             {
-                // This key layout hashes the IP together with the other parts, unlike the key
-                // written by SendVerifySms, so a lookup here does not find entries cached there.
-                clientIpHt = $"{ownerId}JJ{sysId}JJ{moudleKey}JJ{clientIp}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt();
+                // Same key layout as SendVerifySms writes, so a recent send is found here.
+                clientIpHt = $"{ownerId}JJ{sysId}JJ{moudleKey}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt() + "JJ" + clientIp;
             }
             if (!string.IsNullOrEmpty(clientIpHt) && _cache.Get<SmsResult>(clientIpHt) != null)
             {
@@ -462,6 +461,7 @@ namespace CYTANIX.BS.Dev.Services
             if (sr.Success && !string.IsNullOrEmpty(clientIpHt))
             {
                 sr.Data.CacheKeyHt = clientIpHt;
+                sr.Data.SecondHt = sms.SecondHt;
                 // The stored result carries the code read back from the verification cache, so the
                 // throttle entry must be written after the provider call has set verifyGuid.
                 sr.Data.SmsCode = _cache.Get<string>(verifyGuid);

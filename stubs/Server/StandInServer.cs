@@ -26,6 +26,7 @@ public static class StandInServer
         });
         Maps.Map(app);
         WeChat.Map(app);
+        Sms.Map(app);
         return app;
     }
 

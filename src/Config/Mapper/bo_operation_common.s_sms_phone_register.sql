@@ -1,0 +1,2 @@
+-- Registered phones among @phoneNumbers for the register module.
+SELECT count(*)::int FROM bo_operation_common.user_phone WHERE phone = ANY(@phoneNumbers);
