@@ -27,6 +27,7 @@ public static class StandInServer
         Maps.Map(app);
         WeChat.Map(app);
         Sms.Map(app);
+        Ocr.Map(app);
         return app;
     }
 
