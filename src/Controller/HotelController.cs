@@ -74,6 +74,36 @@ namespace CYTANIX.BS.Dev.Controller
             return _service.QueryDataByParamsElong(ownerId, sysId, mkey, resField, string.Empty, pagIng, queryDic).Data;
         }
 
+        /// <summary>
+        /// 下载静态文档
+        /// </summary>
+        /// <returns></returns>
+        [HttpGet("elong/static")]
+        public ResultPager<DataKeyValue> DownElongStatic()
+        {
+            return _service.DownElongStatic();
+        }
+
+        /// <summary>
+        /// 下载酒店详情，pageIndex 为起始位置
+        /// </summary>
+        /// <returns></returns>
+        [HttpGet("elong/detail")]
+        public ResultPager<DataKeyValue> DownElongHotelDetail()
+        {
+            return _service.DownElongHotelDetail();
+        }
+
+        /// <summary>
+        /// 重新下载失败的酒店详情
+        /// </summary>
+        /// <returns></returns>
+        [HttpGet("elong/detail/error")]
+        public ResultPager<DataKeyValue> DownElongHotelErrorDetail()
+        {
+            return _service.DownElongHotelErrorDetail();
+        }
+
 
 
     }

@@ -220,9 +220,9 @@ namespace CYTANIX.BS.Dev.Services
             XmlNodeList xmlNodeList = xmldoc.SelectNodes("/HotelIndex/Hotels/Hotel");          
             string pageIndex = RequestPFUtil.GetUrlOrFormParamValueByName("pageIndex", _accessor.HttpContext);
             // The folder name is the pageIndex padded with zeros; for a positive index it becomes
-            // index*1000. For example, pageIndex 3 gives folder "3000", and index 0 gives
-            // "000000000".
-            string pageNameIndex = pageIndex.PadRight(9, '0');
+            // index*1000. For example, pageIndex 3 gives folder "3000", and index 0 or no index
+            // gives "000000000".
+            string pageNameIndex = (pageIndex ?? string.Empty).PadRight(9, '0');
             int pageIndexConver = 0;
             if (!string.IsNullOrEmpty(pageIndex))
             {

@@ -125,7 +125,10 @@ public static class Maps
         };
     }
 
-    private static double Distance(double[] lngLat, double lng, double lat)
+    /// <summary>
+    /// Great-circle metres between a [lng, lat] point and another.
+    /// </summary>
+    internal static double Distance(double[] lngLat, double lng, double lat)
     {
         double rad(double d) => d * Math.PI / 180.0;
         var a = Math.Pow(Math.Sin(rad(lat - lngLat[1]) / 2), 2) + Math.Cos(rad(lngLat[1])) * Math.Cos(rad(lat)) * Math.Pow(Math.Sin(rad(lng - lngLat[0]) / 2), 2);

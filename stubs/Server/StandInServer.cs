@@ -7,7 +7,7 @@ public static class StandInServer
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
     /// <summary>
-    /// The path of every request received, in order.
+    /// The path and query of every request received, in order.
     /// </summary>
     public static readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new();
 
@@ -18,16 +18,18 @@ public static class StandInServer
         {
             builder.WebHost.UseUrls(DefaultUrl);
         }
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.Use((context, next) =>
         {
-            Requests.Enqueue(context.Request.Path.Value);
+            Requests.Enqueue(context.Request.Path.Value + context.Request.QueryString.Value);
             return next(context);
         });
         Maps.Map(app);
         WeChat.Map(app);
         Sms.Map(app);
         Ocr.Map(app);
+        Hotels.Map(app);
         return app;
     }
 

@@ -20,6 +20,9 @@ public class AppFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The hotel detail downloads name the provider's own host: they reach the stand-in as a proxy.
+        Environment.SetEnvironmentVariable("http_proxy", StandInServer.DefaultUrl);
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1,localhost");
         StandIn = StandInServer.Build([]);
         await StandIn.StartAsync();
         Factory = new WebApplicationFactory<Program>();

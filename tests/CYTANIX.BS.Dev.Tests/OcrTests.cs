@@ -40,7 +40,7 @@ public class OcrTests(AppFixture app)
         {
             AssertWords(await PostAsync(kind + "/demo?side=back", image));
         }
-        Assert.True(StandInServer.Requests.Count(p => p == "/baidu/oauth/2.0/token") <= 1);
+        Assert.True(StandInServer.Requests.Count(p => p.Split('?')[0] == "/baidu/oauth/2.0/token") <= 1);
         await Task.Delay(200);
         Assert.Equal(saved + kinds.Length, Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories).Length);
     }

@@ -19,7 +19,7 @@ public class SmsTests(AppFixture app)
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
-    private static int Requests(string path) => StandInServer.Requests.Count(p => p == path);
+    private static int Requests(string path) => StandInServer.Requests.Count(p => p.Split('?')[0] == path);
 
     [Fact]
     public async Task TencentSendIsFoundByTheRecentSendLookup()

@@ -13,9 +13,9 @@ public class WeChatTests(AppFixture app)
 {
     private const string Api = "bs/api/v3/dev/";
 
-    private static int TokenRequests() => StandInServer.Requests.Count(p => p == "/wechat/cgi-bin/token");
+    private static int TokenRequests() => StandInServer.Requests.Count(p => p.Split('?')[0] == "/wechat/cgi-bin/token");
 
-    private static int TicketRequests() => StandInServer.Requests.Count(p => p == "/wechat/cgi-bin/ticket/getticket");
+    private static int TicketRequests() => StandInServer.Requests.Count(p => p.Split('?')[0] == "/wechat/cgi-bin/ticket/getticket");
 
     private JObject Decrypt(string cipher)
     {
