@@ -16,7 +16,7 @@ namespace CYTANIX.PF.Utilities.Service
         public async Task<string> Base64ToFileAndSaveAsync(string settingKey, string ownerId, string base64)
         {
             var config = configurationBuilderService.GetConfigurationDevProvider(ownerId, null, null, accessor, null);
-            var folder = PhyPathUtil.ConvertVirToPhyPath(config.GetValue<string>(settingKey) ?? "~/App_Data/" + settingKey.Replace(':', '_'));
+            var folder = PhyPathUtil.ConvertVirToPhyPath(config.GetValue<string>(settingKey));
             var bytes = Convert.FromBase64String(StripHeader(base64));
             var path = Path.Combine(folder, ownerId ?? "_", $"{DateTime.Now:yyyyMMdd}", Guid.NewGuid().ToString("N") + Extension(bytes));
             Directory.CreateDirectory(Path.GetDirectoryName(path));

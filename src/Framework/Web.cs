@@ -16,8 +16,7 @@ namespace CYTANIX.PF.Web.Controllers
     {
         public void OnException(ExceptionContext context)
         {
-            var ex = context.Exception is AggregateException ae && ae.InnerException is BizException inner ? inner : context.Exception as BizException;
-            if (ex != null)
+            if (context.Exception is BizException ex)
             {
                 context.Result = new ObjectResult(new ResultObject<object> { Success = false, Error = new Error { ErrorCode = ex.ErrorCode, ErrorText = ex.Message } });
                 context.ExceptionHandled = true;
