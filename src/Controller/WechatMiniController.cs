@@ -20,9 +20,15 @@ public class WechatMiniController(DotNetCore.CAP.ICapPublisher capBus, WechatMin
     private readonly DotNetCore.CAP.ICapPublisher _capBus = capBus;
 
     [HttpPost("msg/{ownerId}/{sysId}")]
-    public async Task<ActionResult<string>> PullMsgByOwnerIdSysId(string ownerId, string sysId, [FromBody] JToken body)
+    public async Task<ActionResult<string>> PullMsgByOwnerIdSysId(string ownerId, string sysId, [FromBody] JToken body, [FromQuery] string signature, [FromQuery] string timestamp, [FromQuery] string nonce)
     {
-        var success = true;
+        // The push carries the same signature as the server-address check: only a signed push is published.
+        var checkedResult = await _wechatminiService.ValidResult(ownerId, sysId, new WeChatRequest { Signature = signature, Timestamp = timestamp, Nonce = nonce, Echostr = "success" });
+        var success = checkedResult == "success";
+        if (!success)
+        {
+            return checkedResult;
+        }
         if (body != null && body is JObject)
         {
             body["ownerId"] = ownerId;
@@ -43,9 +49,9 @@ public class WechatMiniController(DotNetCore.CAP.ICapPublisher capBus, WechatMin
     }
 
     [HttpPost("msg/{ownerId}")]
-    public async Task<ActionResult<string>> PullMsgByOwnerId(string ownerId, [FromBody] JToken body)
+    public async Task<ActionResult<string>> PullMsgByOwnerId(string ownerId, [FromBody] JToken body, [FromQuery] string signature, [FromQuery] string timestamp, [FromQuery] string nonce)
     {
-        return await PullMsgByOwnerIdSysId(ownerId, string.Empty, body);
+        return await PullMsgByOwnerIdSysId(ownerId, string.Empty, body, signature, timestamp, nonce);
     }
 
     [HttpGet("msg/{ownerId}/{sysId}")]
@@ -71,6 +77,11 @@ public class WechatMiniController(DotNetCore.CAP.ICapPublisher capBus, WechatMin
         }
         #endregion
         var resultDetail = await _wechatminiService.LoginGeOpenIdByCode(ownerId, null, code);
+        // The session key stays on the server: it is neither logged nor returned to the client.
+        if (resultDetail.Data != null)
+        {
+            resultDetail.Data.SessionKey = null;
+        }
         #region 本地日志
         if (mode.Contains("wx") || mode.Contains("user"))
         {

@@ -59,8 +59,8 @@ namespace CYTANIX.BS.Dev.Services
             if (!string.IsNullOrEmpty(coord))
             {
                 // The coordinate type is stored on the shared MapService field and read by the Set
-                // methods below.
-                this._mapService._coodType = coord.ToLower();
+                // methods below; the provider's names BAIDU and GPS stand for bd09 and wgs84.
+                this._mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
             string mapRoot = this._configDev.GetValue<string>("dev:" + mapKeyEmun + ":map:root");
             string url = this._configDev.GetValue<string>("dev:" + mapKeyEmun + ":map:address:url");
@@ -68,12 +68,11 @@ namespace CYTANIX.BS.Dev.Services
             {
                 throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "【dev:" + mapKeyEmun + ":map:address:url】未配置");
             }
-            // The address is placed into the URL as given, with no encoding.
             if (string.IsNullOrEmpty(address)) { throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "参数【address】值无效"); }
             url = url.Replace("{root}", mapRoot).Replace("{ak}", v_ak);
             StringBuilder psb = new StringBuilder();
             psb.Append(url);
-            psb.Replace("{address}", address.ToString());
+            psb.Replace("{address}", Uri.EscapeDataString(address));
             url = psb.ToString();
             HttpClient httpClient = null;
             // Any map type other than baidu or tencent leaves httpClient null.

@@ -10,6 +10,7 @@ using CYTANIX.PF.Abstractions.Exceptions;
 using CYTANIX.PF.Abstractions.Interfaces;
 using CYTANIX.PF.Utilities;
 using CYTANIX.PF.Utilities.Services;
+using System.Globalization;
 using System.Text;
 
 namespace CYTANIX.BS.Dev.Services
@@ -68,10 +69,9 @@ namespace CYTANIX.BS.Dev.Services
             urlDev = urlDev.Replace("{root}", rootDev);
             var urlParm = new StringBuilder();
             urlParm.Append(urlDev);
-            // double.ToString() follows the current culture, so under a culture with a comma
-            // decimal separator the coordinates would be written with commas.
-            urlParm.Replace("{lng}", lng.ToString());
-            urlParm.Replace("{lat}", lat.ToString());
+            // Written with the invariant culture, so the decimal separator is always a point.
+            urlParm.Replace("{lng}", lng.ToString(CultureInfo.InvariantCulture));
+            urlParm.Replace("{lat}", lat.ToString(CultureInfo.InvariantCulture));
             urlParm.Replace("{ak}", ak.ToString());
             urlDev = urlParm.ToString();
             HttpClient http = null;

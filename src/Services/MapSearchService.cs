@@ -52,8 +52,8 @@ namespace CYTANIX.BS.Dev.Services
             if (!string.IsNullOrEmpty(coord))
             {
                 // Lower-cased because the comparisons in the Set methods match only "gcj02",
-                // "wgs84" and "bd09".
-                _mapService._coodType = coord.ToLower();
+                // "wgs84" and "bd09"; BAIDU and GPS are the provider's names for bd09 and wgs84.
+                _mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
             var rootDev = _configDev.GetValue<string>($"dev:{provider}:map:root");
             var urlDev = _configDev.GetValue<string>($"dev:{provider}:map:address:url");
@@ -71,8 +71,7 @@ namespace CYTANIX.BS.Dev.Services
             urlDev = urlDev.Replace("{root}", rootDev).Replace("{ak}", ak); ;
             var urlParm = new System.Text.StringBuilder();
             urlParm.Append(urlDev);
-            // The address is inserted as-is, without URL encoding.
-            urlParm.Replace("{address}", address);
+            urlParm.Replace("{address}", Uri.EscapeDataString(address));
             urlDev = urlParm.ToString();
             HttpClient http = null;
             if (provider == "baidu")

@@ -83,10 +83,10 @@ namespace CYTANIX.BS.Dev.Services
             string content = "image=" + HttpUtility.UrlEncode(strbaser64)+body;
             byte[] bs = myEncoding.GetBytes(content);
             myHttpWebRequest.ContentLength = bs.Length;
-            Stream requestStream = myHttpWebRequest.GetRequestStream();
+            using Stream requestStream = myHttpWebRequest.GetRequestStream();
             requestStream.Write(bs, 0, bs.Length);
-            HttpWebResponse httpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
-            StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
+            using HttpWebResponse httpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
+            using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default);
             string result = streamReader.ReadToEnd();
             return result;
         }
@@ -225,14 +225,14 @@ namespace CYTANIX.BS.Dev.Services
                 using (HttpClient client = _httpClientFactory.CreateClient(HttpClientEnum.AliBaBaApi.ToString()))
                 {
 
-                    var response = client.GetAsync(strbaser64).Result;
+                    using var response = client.GetAsync(strbaser64).Result;
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new BizException(40511102, $"图片获取失败，请确认网络和路径是否正确");
                     }
                     else
                     {
-                        Stream stream = response.Content.ReadAsStreamAsync().Result;
+                        using Stream stream = response.Content.ReadAsStreamAsync().Result;
 
                         byte[] buffer = new byte[4096];
                         int bytesRead;

@@ -11,6 +11,7 @@ using CYTANIX.PF.Utilities;
 using CYTANIX.PF.Utilities.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 
@@ -126,7 +127,7 @@ namespace CYTANIX.BS.Dev.Services
             _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, provider);
             if (!string.IsNullOrEmpty(coord))
             {
-                _mapService._coodType=coord.ToLower();
+                _mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
             var root = _configDev.GetValue<string>("dev:"+provider+":map:root");
             var url = _configDev.GetValue<string>("dev:" + provider + ":map:place:url");
@@ -153,9 +154,9 @@ namespace CYTANIX.BS.Dev.Services
             url = url.Replace("{root}", root).Replace("{ak}", ak);
             var uri = new StringBuilder();
             uri.Append(url);
-            uri.Replace("{query}", query.ToString());
-            uri.Replace("{lat}", lat.ToString());
-            uri.Replace("{lng}", lng.ToString());
+            uri.Replace("{query}", Uri.EscapeDataString(query));
+            uri.Replace("{lat}", lat.ToString(CultureInfo.InvariantCulture));
+            uri.Replace("{lng}", lng.ToString(CultureInfo.InvariantCulture));
             uri.Replace("{radius}",radius.ToString());
             uri.Replace("{pageSize}", pageSize.ToString());
             uri.Replace("{pageIndex}", (pageIndex - 1).ToString()); ;

@@ -201,11 +201,11 @@ namespace CYTANIX.BS.Dev.Services
             objRequest.Timeout = 1000000;//设置响应时间
             byte[] bytes = code.GetBytes(postContent);
             objRequest.ContentLength = bytes.Length;
-            Stream requestStream = objRequest.GetRequestStream();
+            using Stream requestStream = objRequest.GetRequestStream();
             requestStream.Write(bytes, 0, bytes.Length);
             requestStream.Close();
-            System.Net.WebResponse objResponse = objRequest.GetResponse();
-            Stream responseStream = objResponse.GetResponseStream();
+            using System.Net.WebResponse objResponse = objRequest.GetResponse();
+            using Stream responseStream = objResponse.GetResponseStream();
             // The request is encoded as gb2312 but the reply is read as UTF-8, which only matters
             // if the reply contains non-ASCII text.
             using (StreamReader objStreamReader = new StreamReader(responseStream, Encoding.UTF8))
@@ -356,7 +356,7 @@ namespace CYTANIX.BS.Dev.Services
             {
                 // Every number in the list is validated, although each provider sends only to the
                 // first one.
-                if (!Regex.IsMatch(phoneNumber, @"^1(3|4|5|7|8)\d{9}$"))
+                if (!Regex.IsMatch(phoneNumber, @"^1(3|4|5|6|7|8|9)\d{9}$"))
                 {
                     throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "手机号【" + phoneNumber + "】非法");
                 }

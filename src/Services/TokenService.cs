@@ -65,11 +65,9 @@ namespace CYTANIX.BS.Dev.Services
         public TokenResponsePF BaiduToken(string ownerId, string sysId)
         {
 
-            string cacheKey = "baidu.ai.token.cache";
+            // Each owner and system has its own key, as each may have its own credentials.
+            string cacheKey = $"baidu.ai.token.cache:{ownerId}:{sysId}";
 
-            // A single fixed cache key is shared by all owners and systems, so the first token
-            // fetched is returned to every caller until it expires, whatever ownerId or sysId they
-            // pass.
             var token = _cache.Get<TokenResponsePF>(cacheKey);
             if(token != null)
             {
@@ -90,7 +88,7 @@ namespace CYTANIX.BS.Dev.Services
             // 百度 grantType
             string grantType = _configDev.GetValue<string>("dev:baidu:ai:grantType");
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             //参数设置
             List<KeyValuePair<string, string>> paramsList = new List<KeyValuePair<string, string>>();

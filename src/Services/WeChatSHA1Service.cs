@@ -59,7 +59,7 @@ namespace CYTANIX.BS.Dev.Services
             // Builds 40 hex characters for the 20-byte SHA1 digest, each byte as two uppercase
             // digits, then lowercases the whole string.
             string result = "";
-            SHA1 sHA1 = SHA1.Create();
+            using SHA1 sHA1 = SHA1.Create();
             byte[] data = sHA1.ComputeHash(Encoding.UTF8.GetBytes(strSource));
             for (int i = 0; i < data.Length; i++)
             {
@@ -76,7 +76,7 @@ namespace CYTANIX.BS.Dev.Services
         public string GetWxSHA1(string strSource) {
             // Unlike GetSHA1, this returns uppercase hex, since BitConverter output is uppercase
             // once the dashes are removed.
-            byte[] buffer = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(strSource));
+            byte[] buffer = SHA1.HashData(Encoding.UTF8.GetBytes(strSource));
             return BitConverter.ToString(buffer).Replace("-", string.Empty);
         }
     }

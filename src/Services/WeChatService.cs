@@ -139,7 +139,9 @@ namespace CYTANIX.BS.Dev.Services
         /// <returns></returns>
         public async Task<ResultDetail<WeChatAccessToken>> GetAccessTokenByWeChatAsync(string ownerId, string sysId, string state)
         {
-            string _drCacheKey = ownerId + "-wechat-tat";
+            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, "tencent");
+            // One token per owner and app: the systems of an owner may each have an app of their own.
+            string _drCacheKey = ownerId + "-" + (_configDev.GetValue<string>($"dev:tencent:ticket:{ownerId + sysId}:appId") ?? _configDev.GetValue<string>($"dev:tencent:ticket:{ownerId}:appId")) + "-wechat-tat";
 
             WeChatAccessToken? _cacheEntity = _dataResultCache.Get<WeChatAccessToken>(_drCacheKey);
             if (_cacheEntity != null && !string.IsNullOrEmpty(_cacheEntity.AccessToken))
@@ -160,7 +162,6 @@ namespace CYTANIX.BS.Dev.Services
 
             string _weChatLogPath = $"{DateTimePFUtil.Now():yyyy-MM-dd}";
 
-            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, "tencent");
             var _appLog = _configDev.GetValue<bool>("providers:logs:wechat");
 
             ResultDetail<WeChatAccessToken> drResult = new ResultDetail<WeChatAccessToken>();
@@ -264,7 +265,9 @@ namespace CYTANIX.BS.Dev.Services
         /// <returns></returns>
         public async Task<ResultDetail<WeChatTicket>> GetTicketByWeChatAsync(string ownerId, string sysId, string state)
         {
-            string _drCacheKey = ownerId + "-wechat-ticket";
+            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, "tencent");
+            // One ticket per owner and app, like its access token.
+            string _drCacheKey = ownerId + "-" + (_configDev.GetValue<string>($"dev:tencent:ticket:{ownerId + sysId}:appId") ?? _configDev.GetValue<string>($"dev:tencent:ticket:{ownerId}:appId")) + "-wechat-ticket";
 
             WeChatTicket? _cacheEntity = _dataResultCache.Get<WeChatTicket>(_drCacheKey);
             if (_cacheEntity != null && !string.IsNullOrEmpty(_cacheEntity.Ticket))
@@ -288,7 +291,6 @@ namespace CYTANIX.BS.Dev.Services
             result.Data = null;
             result.Error = new Error();
 
-            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, "tencent");
             var drAccessToken = await GetAccessTokenByWeChatAsync(ownerId, sysId, state);
 
             string? _access_token = null;
@@ -764,8 +766,9 @@ namespace CYTANIX.BS.Dev.Services
                     code,
                     state,
                     redirectUrl,
-                    userInfoUrl = _userInfoUrl,
-                    accessTokenUrl = _accessTokenUrl,
+                    // Only the address without its query: the query holds the app secret, the code and the token.
+                    userInfoUrl = _userInfoUrl.Split('?')[0],
+                    accessTokenUrl = _accessTokenUrl.Split('?')[0],
                     error = result.Error,
                     trace = ex
                 });

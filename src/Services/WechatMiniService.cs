@@ -262,8 +262,11 @@ namespace CYTANIX.BS.Dev.Services
             var accessJson = Encoding.UTF8.GetString(client.GetByteArrayAsync(url).Result);
             var accessJsonObj = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(accessJson);
 
-            // A reply without access_token throws KeyNotFoundException, because errcode is not
-            // checked for this request.
+            // An error reply carries errcode instead of access_token, and is returned as a failed result.
+            if (accessJsonObj.ContainsKey("errcode"))
+            {
+                return new ResultDetail<string> { Success = false, Error = new Error { ErrorCode = Convert.ToInt32(accessJsonObj["errcode"].ToString()), ErrorText = accessJsonObj["errmsg"].ToString() } };
+            }
             string accessToken = accessJsonObj["access_token"].ToString();
 
             #region 微信端登录获取用户信息
@@ -276,7 +279,7 @@ namespace CYTANIX.BS.Dev.Services
 
             var userJson = Encoding.UTF8.GetString(client1.GetByteArrayAsync(userInfoUrl).Result);
             var userJsonObj = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(userJson);
-            // Only the profile reply is checked for errcode before its fields are read.
+            // The profile reply, too, is checked for errcode before its fields are read.
             if (userJsonObj.ContainsKey("errcode"))
             {
                 var item = new ResultDetail<string>

@@ -12,7 +12,7 @@ public class MapTests(AppFixture app)
     private static readonly double[] Bd09 = [116.40385, 39.915035];
     private static readonly double[] Wgs84 = [116.391236, 39.907291];
 
-    private static double[] Expected(string coord) => coord switch { "gcj02" => Gcj02, "bd09" => Bd09, _ => Wgs84 };
+    private static double[] Expected(string coord) => coord switch { "gcj02" => Gcj02, "bd09" or "BAIDU" => Bd09, _ => Wgs84 };
 
     [Theory]
     [InlineData("demo", "bd09")]
@@ -21,6 +21,8 @@ public class MapTests(AppFixture app)
     [InlineData("demo/app", "bd09")]
     [InlineData("demo/app", "gcj02")]
     [InlineData("demo/app", "wgs84")]
+    [InlineData("demo", "GPS")]
+    [InlineData("demo/app", "BAIDU")]
     public async Task AddressIsGeocodedIntoTheAskedSystemOnBothProviders(string tenant, string coord)
     {
         var json = await app.GetJsonAsync($"bs/api/v3/dev/map/address/{tenant}?address=北京市天安门&coord={coord}");
@@ -33,6 +35,20 @@ public class MapTests(AppFixture app)
         var direct = scope.ServiceProvider.GetRequiredService<MapSearchService>().GetAddress("北京市天安门", coord, ids[0], ids.Length > 1 ? ids[1] : null);
         Assert.Equal((double)json["data"]["lng"], direct.Data.Lng, 0.0000001);
         Assert.Equal((double)json["data"]["lat"], direct.Data.Lat, 0.0000001);
+    }
+
+    [Theory]
+    [InlineData("demo")]
+    [InlineData("demo/app")]
+    public async Task AddressWithUrlReservedCharactersIsSentWhole(string tenant)
+    {
+        var json = await app.GetJsonAsync($"bs/api/v3/dev/map/address/{tenant}?address={Uri.EscapeDataString("北京市天安门 #东门")}&coord=gcj02");
+        Assert.True((bool)json["success"]);
+        Assert.Equal(Gcj02[0], (double)json["data"]["lng"], 0.00001);
+
+        using var scope = app.Factory.Services.CreateScope();
+        var ids = tenant.Split('/');
+        Assert.True(scope.ServiceProvider.GetRequiredService<MapSearchService>().GetAddress("北京市天安门 #东门", "gcj02", ids[0], ids.Length > 1 ? ids[1] : null).Success);
     }
 
     [Theory]

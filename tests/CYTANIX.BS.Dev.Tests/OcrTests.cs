@@ -32,6 +32,7 @@ public class OcrTests(AppFixture app)
         var folder = Path.Combine(app.ContentRoot, "App_Data", "Ocr", "demo");
         var saved = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories).Length : 0;
         var image = Image("ocr-sample.png");
+        var tokens = StandInServer.Requests.Count(p => p.Split('?')[0] == "/baidu/oauth/2.0/token");
         string[] kinds = ["bankcard", "covid/test", "doc/dnalysis", "facade", "formula", "health/code", "health/report", "idcard", "insurance/documents",
             "intelligent/ocr", "business/license", "lottery", "medical/detail", "medical/invoice", "medical/outpatient", "medical/prescription",
             "medical/recipts/classify", "medical/record", "medical/report/detection", "medical/statement", "medical/summary",
@@ -40,9 +41,19 @@ public class OcrTests(AppFixture app)
         {
             AssertWords(await PostAsync(kind + "/demo?side=back", image));
         }
-        Assert.True(StandInServer.Requests.Count(p => p.Split('?')[0] == "/baidu/oauth/2.0/token") <= 1);
+        Assert.True(StandInServer.Requests.Count(p => p.Split('?')[0] == "/baidu/oauth/2.0/token") <= tokens + 1);
         await Task.Delay(200);
         Assert.Equal(saved + kinds.Length, Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories).Length);
+    }
+
+    [Fact]
+    public async Task EachTenantGetsATokenForItsOwnCredentials()
+    {
+        var image = Image("ocr-sample.png");
+        AssertWords(await PostAsync("general/demo", image));
+        using var tenant = new TemporaryTenant(app, "dev_baidu.json", _ => "{\"dev\":{\"baidu\":{\"ai\":{\"secretKey\":\"wrong\"}}}}");
+        var response = await app.Client.PostAsync(Api + $"general/{tenant.OwnerId}", new StringContent(new JArray(image).ToString(), Encoding.UTF8, "application/json"));
+        Assert.False(response.IsSuccessStatusCode);
     }
 
     [Fact]

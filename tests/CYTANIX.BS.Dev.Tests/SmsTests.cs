@@ -57,6 +57,13 @@ public class SmsTests(AppFixture app)
         Assert.Equal(before + 1, Requests("/vcomcn/"));
     }
 
+    [Fact]
+    public async Task NumbersOfThe16And19RangesAreSent()
+    {
+        Assert.True((bool)(await SendAsync("demo/register/16600000108", "10.0.0.7"))["success"]);
+        Assert.True((bool)(await SendAsync("demo/register/19900000109", "10.0.0.7"))["success"]);
+    }
+
     [Theory]
     [InlineData("demo/login/13800000001")]
     [InlineData("demo/login/13900000104")]

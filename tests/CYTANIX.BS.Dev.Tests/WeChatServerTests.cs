@@ -30,13 +30,16 @@ public class WeChatServerTests(AppFixture app)
     }
 
     [Fact]
-    public async Task MiniProgramPushIsPublishedWithOwnerAndSystem()
+    public async Task MiniProgramPushIsPublishedWithOwnerAndSystemOnlyWhenSigned()
     {
         var marker = Guid.NewGuid().ToString("N");
-        var response = await app.Client.PostAsync("bs/api/v3/dev/wechatmini/msg/demo/app",
-            new StringContent($"{{\"MsgType\":\"text\",\"Content\":\"{marker}\"}}", Encoding.UTF8, "application/json"));
-        Assert.Equal("success", await response.Content.ReadAsStringAsync());
+        async Task<string> PushAsync(string token) => await (await app.Client.PostAsync($"bs/api/v3/dev/wechatmini/msg/demo/app?signature={Sign(token, "1700000000", "123456")}&timestamp=1700000000&nonce=123456",
+            new StringContent($"{{\"MsgType\":\"text\",\"Content\":\"{marker}\"}}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
 
+        Assert.NotEqual("success", await PushAsync("another-token"));
+        Assert.Empty(await app.PublishedAsync("push.wechatmini.msg.service", marker));
+
+        Assert.Equal("success", await PushAsync("demo-mini-token"));
         var published = Assert.Single(await app.PublishedAsync("push.wechatmini.msg.service", marker));
         Assert.Contains("\"ownerId\":\"demo\"", published);
         Assert.Contains("\"sysId\":\"app\"", published);

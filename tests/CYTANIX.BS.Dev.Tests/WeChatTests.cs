@@ -96,6 +96,33 @@ public class WeChatTests(AppFixture app)
     }
 
     [Fact]
+    public async Task LoginFailurePublishesTheAddressesWithoutTheSecret()
+    {
+        using var tenant = new TemporaryTenant(app, "dev_tencent.json", owner => $"{{\"dev\":{{\"tencent\":{{\"wechat\":{{\"url\":{{\"root\":\"{StandInServer.DefaultUrl}/missing\"}},\"{owner}\":{{\"appId\":\"wx-demo-oa\",\"appSecret\":\"demo-oa-secret\"}}}}}}}}}}");
+        var state = Guid.NewGuid().ToString("N");
+        Assert.False((bool)(await app.GetJsonAsync(Api + $"wechat/auth/login/{tenant.OwnerId}/alice-code/{state}?_fromSource=wechat"))["success"]);
+        var published = Assert.Single(await app.PublishedAsync("login.services.wechat.error", state));
+        Assert.Contains("/missing/sns/oauth2/access_token", published);
+        Assert.DoesNotContain("demo-oa-secret", published);
+    }
+
+    [Fact]
+    public async Task SystemsWithAppsOfTheirOwnGetTheirOwnTokenAndTicket()
+    {
+        using var tenant = new TemporaryTenant(app, "dev_tencent.json", owner => $"{{\"dev\":{{\"tencent\":{{\"ticket\":{{\"{owner}\":{{\"appId\":\"wx-demo-oa\",\"appSecret\":\"demo-oa-secret\"}},\"{owner}mini\":{{\"appId\":\"wx-demo-mini\",\"appSecret\":\"demo-mini-secret\"}}}}}}}}}}");
+        using var scope = app.Factory.Services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<WeChatService>();
+        var ownerTicket = await service.GetTicketByWeChatAsync(tenant.OwnerId, null, "s");
+        var miniTicket = await service.GetTicketByWeChatAsync(tenant.OwnerId, "mini", "s");
+        Assert.True(miniTicket.Success);
+        Assert.NotEqual(ownerTicket.Data.Ticket, miniTicket.Data.Ticket);
+        var ownerToken = await service.GetAccessTokenByWeChatAsync(tenant.OwnerId, null, "s");
+        var miniToken = await service.GetAccessTokenByWeChatAsync(tenant.OwnerId, "mini", "s");
+        Assert.NotEqual(ownerToken.Data.AccessToken, miniToken.Data.AccessToken);
+        Assert.Equal("wx-demo-mini", (await service.GetWeChatConfigByWeChatAsync(tenant.OwnerId, "mini", "s", "http://app.test/")).Data.AppId);
+    }
+
+    [Fact]
     public async Task MiniProgramLoginThroughTheSharedRouteGivesTheOpenIdUser()
     {
         var json = await app.GetJsonAsync(Api + "wechat/auth/login/demo/alice-code/s?_fromSource=wechatmini");
@@ -111,7 +138,7 @@ public class WeChatTests(AppFixture app)
         var json = await app.GetJsonAsync(Api + "wechatmini/auth/open/demo/alice-code");
         Assert.True((bool)json["success"]);
         Assert.StartsWith("o", (string)json["data"]["wxOpenId"]);
-        Assert.Equal(24, ((string)json["data"]["sessionKey"]).Length);
+        Assert.Null((string)json["data"]["sessionKey"]);
 
         var refused = await app.GetJsonAsync(Api + "wechatmini/auth/open/demo/unknown");
         Assert.Equal(40029, (int)refused["error"]["errorCode"]);
