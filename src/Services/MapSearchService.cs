@@ -17,7 +17,7 @@ namespace CYTANIX.BS.Dev.Services
     /// 坐标查询
     /// </summary>
     public class MapSearchService(IConfigurationBuilderProvider configurationBuilderService, MapService mapService,
-        ILogger<MapAddressService> logger, IConfiguration config
+        ILogger<MapSearchService> logger, IConfiguration config
         , IHttpContextAccessor accessor, ICache cache, IHttpClientFactory httpClientFactory) : IService
     {
         /*
@@ -28,7 +28,7 @@ namespace CYTANIX.BS.Dev.Services
     306	请求有护持信息请检查字符串
     110	请求来源未被授权
          */
-        private readonly ILogger<MapAddressService> _logger = logger;
+        private readonly ILogger<MapSearchService> _logger = logger;
         private IConfiguration _configDev;
         public readonly IHttpContextAccessor _accessor = accessor;
         private readonly ICache _cache = cache;

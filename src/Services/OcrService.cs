@@ -23,7 +23,7 @@ namespace CYTANIX.BS.Dev.Services
 {
     public class OcrService : IService
     {
-        private readonly ILogger<SmsService> _logger;
+        private readonly ILogger<OcrService> _logger;
         private IConfiguration _configDev;
         /// <summary>
         /// 用来获取请求属性
@@ -190,7 +190,7 @@ namespace CYTANIX.BS.Dev.Services
 
       
         #endregion
-        public OcrService(INodeServices nodeServices, IHttpClientFactory httpClientFactory, IConfigurationBuilderProvider configurationBuilderService, ILogger<SmsService> logger, TokenService tokenService, Base64Service base64Service, IConfiguration config, IHttpContextAccessor accessor, ICache cache)
+        public OcrService(INodeServices nodeServices, IHttpClientFactory httpClientFactory, IConfigurationBuilderProvider configurationBuilderService, ILogger<OcrService> logger, TokenService tokenService, Base64Service base64Service, IConfiguration config, IHttpContextAccessor accessor, ICache cache)
         {
             _logger = logger;
             _accessor = accessor;

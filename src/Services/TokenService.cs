@@ -25,7 +25,7 @@ namespace CYTANIX.BS.Dev.Services
     /// </summary>
     public class TokenService : IService
     {
-        private readonly ILogger<SmsService> _logger;
+        private readonly ILogger<TokenService> _logger;
 
         private IConfiguration _configDev;
 
@@ -44,7 +44,7 @@ namespace CYTANIX.BS.Dev.Services
         /// <param name="cache"></param>
         public TokenService(
             IConfigurationBuilderProvider configurationBuilderService,
-            ILogger<SmsService> logger,
+            ILogger<TokenService> logger,
             IConfiguration config,
             IHttpContextAccessor accessor,
             ICache cache)

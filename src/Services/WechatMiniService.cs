@@ -28,7 +28,7 @@ namespace CYTANIX.BS.Dev.Services
     /// </summary>
     public class WechatMiniService: IService
     {
-        private readonly ILogger<WeChatService> _logger;
+        private readonly ILogger<WechatMiniService> _logger;
 
         private Microsoft.Extensions.Configuration.IConfiguration _configDev;
 
@@ -41,7 +41,7 @@ namespace CYTANIX.BS.Dev.Services
         private readonly WeChatSHA1Service _weChatSHA1Service;
         private readonly ICapPublisher _capBus;
 
-        public WechatMiniService(ICapPublisher capBus, WeChatSHA1Service weChatSHA1Service, IConfigurationBuilderProvider configurationBuilderService, DesService desRepository, ILogger<WeChatService> logger,
+        public WechatMiniService(ICapPublisher capBus, WeChatSHA1Service weChatSHA1Service, IConfigurationBuilderProvider configurationBuilderService, DesService desRepository, ILogger<WechatMiniService> logger,
             IHttpClientFactory httpClientFactory,
             Microsoft.Extensions.Configuration.IConfiguration config, IHttpContextAccessor accessor, ICache cache)
         {
