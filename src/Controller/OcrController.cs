@@ -6,7 +6,6 @@ using CYTANIX.PF.Utilities;
 using CYTANIX.PF.Utilities.Services;
 using System.Collections.Generic;
 using System.Linq;
-using Ocr = CYTANIX.BS.Dev.Services.OcrService;
 using CYTANIX.PF.Web.Controllers;
 using CYTANIX.PF.Utilities.Service;
 
@@ -22,11 +21,11 @@ namespace CYTANIX.BS.Dev.Controller
     public class OcrController : BaseController
     {
         /// <summary>
-        /// The aliased OcrService. Every action hands it the owner, the system id, a fixed kind
+        /// The OCR service. Every action hands it the owner, the system id, a fixed kind
         /// string and the first image. The kind string is the only thing that differs between the
         /// regions below.
         /// </summary>
-        private readonly Ocr _ocrService;
+        private readonly OcrService _ocrService;
         public readonly IConfigurationBuilderProvider _configurationBuilderService;
         private readonly IFileAndImage _fileAndImage;
         private readonly Base64Service _base64Service;
@@ -1023,7 +1022,7 @@ namespace CYTANIX.BS.Dev.Controller
         /// 通用 通用文字识别（高精度含位置高级版
         /// </summary>
         [HttpPost("general/{ownerId}")]
-        public string GeneraByBase64OwnerId(string? ownerId, [FromBody] IEnumerable<string> imgBase64)
+        public string GeneralByBase64OwnerId(string? ownerId, [FromBody] IEnumerable<string> imgBase64)
         {
             // Owner-only route, forwarding to GeneralBySysId with sysId null.
             return GeneralBySysId(ownerId, null, imgBase64);
@@ -1124,13 +1123,12 @@ namespace CYTANIX.BS.Dev.Controller
         #endregion
 
         /// <summary>
-        /// All dependencies come from dependency injection. The parameter named smsService is the
-        /// OCR service and is stored as _ocrService. Of the stored fields, only _ocrService and
-        /// _base64Service are used by the actions shown.
+        /// All dependencies come from dependency injection. Of the stored fields, only _ocrService
+        /// and _base64Service are used by the actions shown.
         /// </summary>
-        public OcrController(IConfiguration config, IFileAndImage fileAndImage, Base64Service base64Service, Ocr smsService, IConfigurationBuilderProvider configurationBuilderService)
+        public OcrController(IConfiguration config, IFileAndImage fileAndImage, Base64Service base64Service, OcrService ocrService, IConfigurationBuilderProvider configurationBuilderService)
         {
-            _ocrService = smsService;
+            _ocrService = ocrService;
             _configurationBuilderService = configurationBuilderService;
             _fileAndImage = fileAndImage;
             _base64Service = base64Service;
