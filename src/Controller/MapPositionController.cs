@@ -71,7 +71,7 @@ namespace CYTANIX.BS.Dev.Controller
         /// <param name="coord">坐标类型 "wgs84ll"（GPS坐标）、"bd09ll"</param>
         /// <returns>返回包含位置信息的PositionResult对象</returns>
         [HttpGet("{ownerId}/{sysId}")]
-        public PositionResult PositionProviderBySysid(string ownerId, string sysId, double lng, double lat, string coord)
+        public PositionResult PositionProviderBySysId(string ownerId, string sysId, double lng, double lat, string coord)
         {
             // Both scope values come from the route; coord selects the input coordinate system,
             // such as wgs84ll or bd09ll.

@@ -55,7 +55,7 @@ public class WechatMiniController(DotNetCore.CAP.ICapPublisher capBus, WechatMin
     }
 
     [HttpGet("msg/{ownerId}/{sysId}")]
-    public async Task<ActionResult<string>> VerifyMsgByOwnerId(string ownerId, string sysId, [FromQuery] string signature, [FromQuery] string timestamp, [FromQuery] string nonce, [FromQuery] string echostr)
+    public async Task<ActionResult<string>> VerifyMsgByOwnerIdSysId(string ownerId, string sysId, [FromQuery] string signature, [FromQuery] string timestamp, [FromQuery] string nonce, [FromQuery] string echostr)
     {
         return await _wechatminiService.ValidResult(ownerId, sysId, new WeChatRequest { Signature = signature, Timestamp = timestamp, Nonce = nonce, Echostr = echostr });
     }
@@ -63,7 +63,7 @@ public class WechatMiniController(DotNetCore.CAP.ICapPublisher capBus, WechatMin
     [HttpGet("msg/{ownerId}")]
     public async Task<ActionResult<string>> VerifyMsgByOwnerId(string ownerId, [FromQuery] string signature, [FromQuery] string timestamp, [FromQuery] string nonce, [FromQuery] string echostr)
     {
-        return await VerifyMsgByOwnerId(ownerId, string.Empty, signature, timestamp, nonce, echostr);
+        return await VerifyMsgByOwnerIdSysId(ownerId, string.Empty, signature, timestamp, nonce, echostr);
     }
 
     [HttpGet("auth/open/{ownerId}/{code}")]

@@ -48,25 +48,25 @@ namespace CYTANIX.BS.Dev.Services
         }
         public LngLatResult GetAddress(string address, string coord, string ownerId, string sysId)
         {            
-            string mapKeyEmun = null;
+            string mapKeyEnum = null;
             LngLatResult ret = new LngLatResult();
             string v_ak;
             // SetAk chooses the map type and its access key; the configuration keys below are
             // named after that map type.
-            this._mapService.SetAk(ref mapKeyEmun, out v_ak, ownerId, sysId);
-            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, mapKeyEmun);
+            this._mapService.SetAk(ref mapKeyEnum, out v_ak, ownerId, sysId);
+            _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, mapKeyEnum);
             //百度坐标，gcj02=火星坐标系,wgs84=WGS-84坐标系, 百度坐标系=bd09, bd09ll=百度经纬度坐标
             if (!string.IsNullOrEmpty(coord))
             {
                 // The coordinate type is stored on the shared MapService field and read by the Set
                 // methods below; the provider's names BAIDU and GPS stand for bd09 and wgs84.
-                this._mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
+                this._mapService._coordType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
-            string mapRoot = this._configDev.GetValue<string>("dev:" + mapKeyEmun + ":map:root");
-            string url = this._configDev.GetValue<string>("dev:" + mapKeyEmun + ":map:address:url");
+            string mapRoot = this._configDev.GetValue<string>("dev:" + mapKeyEnum + ":map:root");
+            string url = this._configDev.GetValue<string>("dev:" + mapKeyEnum + ":map:address:url");
             if (string.IsNullOrEmpty(url))
             {
-                throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "【dev:" + mapKeyEmun + ":map:address:url】未配置");
+                throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "【dev:" + mapKeyEnum + ":map:address:url】未配置");
             }
             if (string.IsNullOrEmpty(address)) { throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "参数【address】值无效"); }
             url = url.Replace("{root}", mapRoot).Replace("{ak}", v_ak);
@@ -76,11 +76,11 @@ namespace CYTANIX.BS.Dev.Services
             url = psb.ToString();
             HttpClient httpClient = null;
             // Any map type other than baidu or tencent leaves httpClient null.
-            if (mapKeyEmun == MapTypeEnum.baidu.ToString())
+            if (mapKeyEnum == MapTypeEnum.baidu.ToString())
             {
                 httpClient = this._httpClientFactory.CreateClient(HttpClientEnum.baidu_https_headers.ToString());
             }
-            else if (mapKeyEmun == MapTypeEnum.tencent.ToString())
+            else if (mapKeyEnum == MapTypeEnum.tencent.ToString())
             {
                 httpClient = this._httpClientFactory.CreateClient(HttpClientEnum.tencent_https_headers.ToString());
             }
@@ -93,11 +93,11 @@ namespace CYTANIX.BS.Dev.Services
             {
                 throw new BizException(status, jobject["message"].ToString());
             }
-            if (mapKeyEmun == MapTypeEnum.baidu.ToString())
+            if (mapKeyEnum == MapTypeEnum.baidu.ToString())
             {
                 this.SetAddressBaidu(ret, jobject, ref pi);
             }
-            else if (mapKeyEmun == MapTypeEnum.tencent.ToString())
+            else if (mapKeyEnum == MapTypeEnum.tencent.ToString())
             {
                 this.SetAddressTencent(ret, jobject, ref pi);
             }
@@ -111,11 +111,11 @@ namespace CYTANIX.BS.Dev.Services
             pi.Lat = Convert.ToDouble(jobject["result"]["location"]["lat"]);
             // Baidu returns its own coordinates, so conversion happens only when gcj02 or wgs84 is
             // requested; any other value returns them unchanged.
-            if (this._mapService._coodType == CoordinateTypeEnum.gcj02.ToString())
+            if (this._mapService._coordType == CoordinateTypeEnum.gcj02.ToString())
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.gcj02, pi.Lng, pi.Lat);
             }
-            else if (this._mapService._coodType == CoordinateTypeEnum.wgs84.ToString())
+            else if (this._mapService._coordType == CoordinateTypeEnum.wgs84.ToString())
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.bd09_wgs84, pi.Lng, pi.Lat);
             }
@@ -128,11 +128,11 @@ namespace CYTANIX.BS.Dev.Services
             pi.Lat = Convert.ToDouble(jobject["result"]["location"]["lat"]);
             // Tencent returns gcj02 coordinates, so conversion happens only when bd09 or wgs84 is
             // requested.
-            if (this._mapService._coodType == CoordinateTypeEnum.bd09.ToString())
+            if (this._mapService._coordType == CoordinateTypeEnum.bd09.ToString())
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.bd09, pi.Lng, pi.Lat);
             }
-            else if (this._mapService._coodType == CoordinateTypeEnum.wgs84.ToString())
+            else if (this._mapService._coordType == CoordinateTypeEnum.wgs84.ToString())
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.wgs84, pi.Lng, pi.Lat);
             }

@@ -93,10 +93,10 @@ namespace CYTANIX.BS.Dev.Services
             // A missing "status" converts to 0 and counts as success; a non-zero provider status
             // (for example 310 or 311 from the table above) is passed through as the exception
             // code.
-            int isSuc = Convert.ToInt32(jo.GetValue("status")?.ToString());
-            if (isSuc != 0)
+            int status = Convert.ToInt32(jo.GetValue("status")?.ToString());
+            if (status != 0)
             {
-                throw new BizException(isSuc, jo["message"].ToString());
+                throw new BizException(status, jo["message"].ToString());
             }
             bool isBlank = false;
             if (provider == "baidu")

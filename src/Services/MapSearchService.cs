@@ -45,7 +45,7 @@ namespace CYTANIX.BS.Dev.Services
             // by coord or by tenant configuration.
             LngLatResult p = new();
             string ak, provider = null;
-            // SetAk also resets the shared _coodType from providers:map:coord, so the caller's
+            // SetAk also resets the shared _coordType from providers:map:coord, so the caller's
             // coord must be applied after this call or it would be overwritten.
             _mapService.SetAk(ref provider, out ak, ownerId, sysId);
             _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, provider);
@@ -53,7 +53,7 @@ namespace CYTANIX.BS.Dev.Services
             {
                 // Lower-cased because the comparisons in the Set methods match only "gcj02",
                 // "wgs84" and "bd09"; BAIDU and GPS are the provider's names for bd09 and wgs84.
-                _mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
+                _mapService._coordType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
             var rootDev = _configDev.GetValue<string>($"dev:{provider}:map:root");
             var urlDev = _configDev.GetValue<string>($"dev:{provider}:map:address:url");
@@ -87,10 +87,10 @@ namespace CYTANIX.BS.Dev.Services
             LngLat areaResult = new LngLat();
             // A missing status counts as success; a non-zero status becomes the exception code
             // with the provider's message.
-            int isSuc = Convert.ToInt32(jo.GetValue("status")?.ToString());
-            if (isSuc != 0)
+            int status = Convert.ToInt32(jo.GetValue("status")?.ToString());
+            if (status != 0)
             {
-                throw new BizException(isSuc, jo["message"].ToString());
+                throw new BizException(status, jo["message"].ToString());
             }
             if (provider == "baidu")
             {
@@ -113,13 +113,13 @@ namespace CYTANIX.BS.Dev.Services
             pr.Success = true;
             pi.Lng = Convert.ToDouble(jobject["result"]["location"]["lng"]);
             pi.Lat = Convert.ToDouble(jobject["result"]["location"]["lat"]);
-            if (_mapService._coodType == "gcj02")
+            if (_mapService._coordType == "gcj02")
             {//转成高德坐标
                 // Replaces the whole struct via ref, so the converted value is what GetAddress
                 // stores in Data.
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.BD09ToGCJ02, pi.Lng, pi.Lat);
             }
-            else if (_mapService._coodType == "wgs84")
+            else if (_mapService._coordType == "wgs84")
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.BD09ToWGS84, pi.Lng, pi.Lat);
             }
@@ -136,11 +136,11 @@ namespace CYTANIX.BS.Dev.Services
             pr.Success = true;
             pi.Lng = Convert.ToDouble(jobject["result"]["location"]["lng"]);
             pi.Lat = Convert.ToDouble(jobject["result"]["location"]["lat"]);
-            if (_mapService._coodType == "bd09")
+            if (_mapService._coordType == "bd09")
             {//转成百度坐标
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToBD09, pi.Lng, pi.Lat);
             }
-            else if (_mapService._coodType == "wgs84")
+            else if (_mapService._coordType == "wgs84")
             {
                 pi = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToWGS84, pi.Lng, pi.Lat);
             }

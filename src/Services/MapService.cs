@@ -25,7 +25,7 @@ namespace CYTANIX.BS.Dev.Services
         /// Requested output coordinate type; SetAk overwrites it on every call, so its value is per
         /// request only while this instance is not shared.
         /// </summary>
-        public string _coodType = "gcj02";//经过火星重加密的坐标（国测局坐标）、GPS坐标（WGS84坐标）、百度米坐标（bd09mc）、百度经纬度坐标（bd09ll），天地图坐标，高德地图坐标（gcj02），mapbar地图坐标，51地图坐标
+        public string _coordType = "gcj02";//经过火星重加密的坐标（国测局坐标）、GPS坐标（WGS84坐标）、百度米坐标（bd09mc）、百度经纬度坐标（bd09ll），天地图坐标，高德地图坐标（gcj02），mapbar地图坐标，51地图坐标
 
         /// <summary>
         /// 通过ownerId与sysId获取地图服务商及ak
@@ -43,7 +43,7 @@ namespace CYTANIX.BS.Dev.Services
                 // resolve.
                 _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, provider);
             }
-            _coodType = _configDev.GetValue<string>("providers:map:coord");
+            _coordType = _configDev.GetValue<string>("providers:map:coord");
             // The literal "undefined" is treated as no sysId, so lookup falls back to the shared
             // key.
             if (sysId == "undefined")

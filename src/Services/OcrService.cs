@@ -73,14 +73,14 @@ namespace CYTANIX.BS.Dev.Services
             
             return result.ToString();
         }
-        private  string BaiDuGeneralUtil(string strbaser64,string generalUrl,string body="")
+        private  string BaiDuGeneralUtil(string strBase64,string generalUrl,string body="")
         {
             Encoding myEncoding = Encoding.Default;
             HttpWebRequest myHttpWebRequest = (HttpWebRequest)HttpWebRequest.Create(generalUrl);
             myHttpWebRequest.Method = "post";
             myHttpWebRequest.ContentType = "application/x-www-form-urlencoded";
             myHttpWebRequest.KeepAlive = true;
-            string content = "image=" + HttpUtility.UrlEncode(strbaser64)+body;
+            string content = "image=" + HttpUtility.UrlEncode(strBase64)+body;
             byte[] bs = myEncoding.GetBytes(content);
             myHttpWebRequest.ContentLength = bs.Length;
             using Stream requestStream = myHttpWebRequest.GetRequestStream();
@@ -207,12 +207,12 @@ namespace CYTANIX.BS.Dev.Services
         /// <param name="ownerId"></param>
         /// <param name="sysId"></param>
         /// <param name="configKey"></param>
-        /// <param name="strbaser64"></param>
+        /// <param name="strBase64"></param>
         /// <param name="dictionaryUrl"></param>
         /// <returns></returns>
-        public string General(string ownerId, string sysId,string configKey, string strbaser64,Dictionary<string,string> dictionaryUrl)
+        public string General(string ownerId, string sysId,string configKey, string strBase64,Dictionary<string,string> dictionaryUrl)
         {
-            strbaser64 = strbaser64.Replace(" ", "+");
+            strBase64 = strBase64.Replace(" ", "+");
             string provider = null;
             _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, provider);
             if (string.IsNullOrEmpty(provider))
@@ -225,7 +225,7 @@ namespace CYTANIX.BS.Dev.Services
                 using (HttpClient client = _httpClientFactory.CreateClient(HttpClientEnum.AliBaBaApi.ToString()))
                 {
 
-                    using var response = client.GetAsync(strbaser64).Result;
+                    using var response = client.GetAsync(strBase64).Result;
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new BizException(40511102, $"图片获取失败，请确认网络和路径是否正确");
@@ -243,16 +243,16 @@ namespace CYTANIX.BS.Dev.Services
                                 bufferedStream.Write(buffer, 0, bytesRead);
                             }
 
-                            strbaser64 = _base64Service.ConvertBase64FromImage(bufferedStream);
+                            strBase64 = _base64Service.ConvertBase64FromImage(bufferedStream);
                         }
                     }
                 }
             }
-            strbaser64 = _base64Service.ConvertBase64FromImageOrientation(strbaser64);
+            strBase64 = _base64Service.ConvertBase64FromImageOrientation(strBase64);
             var json = "{}";
             if(provider == "baidu")
             {
-                json = BaiDuGeneralBasic(_configDev, ownerId, sysId,configKey, strbaser64, true, dictionaryUrl);
+                json = BaiDuGeneralBasic(_configDev, ownerId, sysId,configKey, strBase64, true, dictionaryUrl);
             }
             if (dictionaryUrl.ContainsKey("_nodemkey") && dictionaryUrl.ContainsKey("_nodejs"))
             {

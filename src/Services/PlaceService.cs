@@ -45,13 +45,13 @@ namespace CYTANIX.BS.Dev.Services
 
                     p.Lng = Convert.ToDouble((jo["detail_info"]?["navi_location"]?["lng"] ?? jo["location"]?["lng"]));
                     p.Lat = Convert.ToDouble((jo["detail_info"]?["navi_location"]?["lat"] ?? jo["location"]?["lat"]));
-                    if (_mapService._coodType == "gcj02")
+                    if (_mapService._coordType == "gcj02")
                     {
                         var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02, p.Lng, p.Lat);
                         p.Lng = lnglat.Lng;
                         p.Lat = lnglat.Lat;
                     }
-                    else if (_mapService._coodType == "wgs84")
+                    else if (_mapService._coordType == "wgs84")
                     {
                         var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.WGS84, p.Lng, p.Lat);
                         p.Lng = lnglat.Lng;
@@ -93,13 +93,13 @@ namespace CYTANIX.BS.Dev.Services
                 p.Uid = jo.GetValue("id")?.ToString();
                 p.Lng = Convert.ToDouble(jo["location"]?["lng"]);
                 p.Lat = Convert.ToDouble(jo["location"]?["lat"]);
-                if (_mapService._coodType == "bd09")
+                if (_mapService._coordType == "bd09")
                 {
                     var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToBD09, p.Lng, p.Lat);
                     p.Lng = lnglat.Lng;
                     p.Lat = lnglat.Lat;
                 }
-                else if (_mapService._coodType == "wgs84")
+                else if (_mapService._coordType == "wgs84")
                 {
                     var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02ToWGS84, p.Lng, p.Lat);
                     p.Lng = lnglat.Lng;
@@ -127,7 +127,7 @@ namespace CYTANIX.BS.Dev.Services
             _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, provider);
             if (!string.IsNullOrEmpty(coord))
             {
-                _mapService._coodType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
+                _mapService._coordType = coord.ToLower() switch { "baidu" => "bd09", "gps" => "wgs84", var type => type };
             }
             var root = _configDev.GetValue<string>("dev:"+provider+":map:root");
             var url = _configDev.GetValue<string>("dev:" + provider + ":map:place:url");
@@ -172,10 +172,10 @@ namespace CYTANIX.BS.Dev.Services
             }
             var json = JsonUtil.Deserialize<JObject>(Encoding.UTF8.GetString(client.GetByteArrayAsync(url).Result));
             var placeInfos = new List<PlaceInfo>();
-            var le = Convert.ToInt32((json.GetValue("status")?.ToString()));
-            if (le != 0)
+            var status = Convert.ToInt32((json.GetValue("status")?.ToString()));
+            if (status != 0)
             {
-                throw new BizException(le, json["message"].ToString());
+                throw new BizException(status, json["message"].ToString());
             }
             int total = 0;
             if (provider == "baidu")

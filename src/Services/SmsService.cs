@@ -258,13 +258,13 @@ namespace CYTANIX.BS.Dev.Services
             _logConsoleAbstract = logConsoleAbstract;
         }
 
-        public SmsResult GetSendVerifySms(string ownerId, string sysId, string moudleKey, string verifyGuid, List<string> phoneNumbers, string clientIp)
+        public SmsResult GetSendVerifySms(string ownerId, string sysId, string moduleKey, string verifyGuid, List<string> phoneNumbers, string clientIp)
         {
             string clientIpHt = clientIp;
             if (!string.IsNullOrEmpty(clientIp))
             {
                 // Same key layout as SendVerifySms writes, so a recent send is found here.
-                clientIpHt = $"{ownerId}JJ{sysId}JJ{moudleKey}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt() + "JJ" + clientIp;
+                clientIpHt = $"{ownerId}JJ{sysId}JJ{moduleKey}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt() + "JJ" + clientIp;
             }
             if (!string.IsNullOrEmpty(clientIpHt) && _cache.Get<SmsResult>(clientIpHt) != null)
             {
@@ -274,17 +274,17 @@ namespace CYTANIX.BS.Dev.Services
             }
             return null;
         }
-        public SmsResult SendVerifySms(string ownerId, string sysId, string moudleKey, string verifyGuid, List<string> phoneNumbers, string clientIp)
+        public SmsResult SendVerifySms(string ownerId, string sysId, string moduleKey, string verifyGuid, List<string> phoneNumbers, string clientIp)
         {
             if (phoneNumbers == null || phoneNumbers.Count == 0)
             {
                 throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【手机号不存在】");
             }
-            var pgp = new PFGlobalParameter { OwnerId = ownerId, SysId = sysId, ModuleKey = moudleKey, ClientUserIp = clientIp };
+            var pgp = new PFGlobalParameter { OwnerId = ownerId, SysId = sysId, ModuleKey = moduleKey, ClientUserIp = clientIp };
 
-            if (string.IsNullOrEmpty(moudleKey))
+            if (string.IsNullOrEmpty(moduleKey))
             {
-                throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "未找到短信发送模块【" + moudleKey + "】");
+                throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "未找到短信发送模块【" + moduleKey + "】");
             }
             string providerKey = null;
             _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, providerKey);
@@ -307,7 +307,7 @@ namespace CYTANIX.BS.Dev.Services
                 // then appends the raw client IP, so the same numbers from another IP are
                 // throttled separately. With an empty clientIp the key stays empty and no
                 // throttling or result caching happens.
-                clientIpHt = $"{ownerId}JJ{sysId}JJ{moudleKey}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt() + "JJ" + clientIp;
+                clientIpHt = $"{ownerId}JJ{sysId}JJ{moduleKey}JJ{JsonUtil.Serialize(phoneNumbers)}".MD5Encrypt() + "JJ" + clientIp;
             }
             if (!string.IsNullOrEmpty(clientIpHt) && _cache.Get<SmsResult>(clientIpHt) != null)
             {
@@ -370,28 +370,28 @@ namespace CYTANIX.BS.Dev.Services
                 AppKey = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appKey"),
                 AppSecret = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appSecret"),
                 SignId = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:signId"),
-                SmsSign = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moudleKey}:smsSign") ?? _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:smsSign"),
-                Second = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moudleKey}:second"),
-                SecondHt = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moudleKey}:secondHt"),
-                TemplateId = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moudleKey}:templateId"),
-                Multi = _configDev.GetValue<bool>($"dev:{providerKeyTL}:sms:{moudleKey}:multi"),
+                SmsSign = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:smsSign") ?? _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:smsSign"),
+                Second = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moduleKey}:second"),
+                SecondHt = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moduleKey}:secondHt"),
+                TemplateId = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:templateId"),
+                Multi = _configDev.GetValue<bool>($"dev:{providerKeyTL}:sms:{moduleKey}:multi"),
                 NationCode = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:nationCode"),
-                Content = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moudleKey}:content"),
+                Content = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:content"),
                 Version = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:version"),
-                Action = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moudleKey}:action")
+                Action = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:action")
             };
             // A zero from configuration means the key is missing; fall back to 300 seconds for the
             // code and throttle lifetime and 60 seconds for the displayed resend period.
             if (sms.SecondHt == 0) { sms.SecondHt = 300; }
             if (sms.Second == 0) { sms.Second = 60; }
-            this._logConsoleAbstract.Write(new PFGlobalParameter { FromOpRmt = CYTANIX.PF.Abstractions.Enums.RequestModuleType.RunLogic, OwnerId = ownerId, SysId = sysId, ModuleKey = moudleKey }, JsonUtil.Serialize(new { sms.Url, sms.AppId, sms.SignId, sms.SmsSign, sms.Second, sms.SecondHt, sms.TemplateId, sms.Multi, sms.NationCode, sms.Content, sms.Version, sms.Action }));
+            this._logConsoleAbstract.Write(new PFGlobalParameter { FromOpRmt = CYTANIX.PF.Abstractions.Enums.RequestModuleType.RunLogic, OwnerId = ownerId, SysId = sysId, ModuleKey = moduleKey }, JsonUtil.Serialize(new { sms.Url, sms.AppId, sms.SignId, sms.SmsSign, sms.Second, sms.SecondHt, sms.TemplateId, sms.Multi, sms.NationCode, sms.Content, sms.Version, sms.Action }));
             // The owner-specific mapper is tried first, then the module-wide one; if GetMapper
             // throws for both, the registration check below is skipped entirely.
             var mapperKey = "bo_operation_common.s_sms_phone_";
             var mapper = string.Empty;
             try
             {
-                mapper = mapperKey + $"{ownerId}_{moudleKey}";
+                mapper = mapperKey + $"{ownerId}_{moduleKey}";
                 _imp.GetMapper(pgp, mapper, false);
             }
             catch (Exception)
@@ -402,7 +402,7 @@ namespace CYTANIX.BS.Dev.Services
             {
                 try
                 {
-                    mapper = mapperKey + moudleKey;
+                    mapper = mapperKey + moduleKey;
                     _imp.GetMapper(pgp, mapper, false);
                 }
                 catch (Exception)
@@ -419,7 +419,7 @@ namespace CYTANIX.BS.Dev.Services
                 // containing "login" accept either state, and every other module requires the
                 // number to be unregistered. "forget" is tested first, so a key containing both
                 // follows the forget rule.
-                if (moudleKey.Contains("forget"))
+                if (moduleKey.Contains("forget"))
                 {
                     if (!exists)
                     {
@@ -428,7 +428,7 @@ namespace CYTANIX.BS.Dev.Services
                 }
                 else
                 {
-                    if (!moudleKey.Contains("login"))
+                    if (!moduleKey.Contains("login"))
                     {
                         if (exists)
                         {

@@ -153,10 +153,10 @@ namespace CYTANIX.BS.Dev.Services
 
                 if (_cacheEntity.ExpiresIn > 0)
                 {
-                    ResultDetail<WeChatAccessToken> _drTest = new ResultDetail<WeChatAccessToken>();
-                    _drTest.Success = true;
-                    _drTest.Data = _cacheEntity;
-                    return _drTest;
+                    ResultDetail<WeChatAccessToken> _drCached = new ResultDetail<WeChatAccessToken>();
+                    _drCached.Success = true;
+                    _drCached.Data = _cacheEntity;
+                    return _drCached;
                 }
             }
 
@@ -204,8 +204,8 @@ namespace CYTANIX.BS.Dev.Services
                 .Replace("{state}", state);
 
             //请求绝对地址
-            var _httpClent = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
-            var _tat_result = _httpClent.GetByteArrayAsync(_url).Result;
+            var _httpClient = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
+            var _tat_result = _httpClient.GetByteArrayAsync(_url).Result;
             var _tat_content = Encoding.UTF8.GetString(_tat_result);
             var _tat_dic = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(_tat_content);
 
@@ -279,10 +279,10 @@ namespace CYTANIX.BS.Dev.Services
 
                 if (_cacheEntity.ExpiresIn > 0)
                 {
-                    ResultDetail<WeChatTicket> _drTest = new ResultDetail<WeChatTicket>();
-                    _drTest.Success = true;
-                    _drTest.Data = _cacheEntity;
-                    return _drTest;
+                    ResultDetail<WeChatTicket> _drCached = new ResultDetail<WeChatTicket>();
+                    _drCached.Success = true;
+                    _drCached.Data = _cacheEntity;
+                    return _drCached;
                 }
             }
 
@@ -325,8 +325,8 @@ namespace CYTANIX.BS.Dev.Services
                 .Replace("{access_token}", _access_token);
 
             //请求绝对地址
-            var _httpClent = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
-            var _tat_result = _httpClent.GetByteArrayAsync(_url).Result;
+            var _httpClient = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
+            var _tat_result = _httpClient.GetByteArrayAsync(_url).Result;
             var _tat_content = Encoding.UTF8.GetString(_tat_result);
             var _tat_dic = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(_tat_content);
 
@@ -537,8 +537,8 @@ namespace CYTANIX.BS.Dev.Services
                 string _unionid = null;
 
                 //请求绝对地址
-                var _httpClent = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
-                var _tat_result = _httpClent.GetByteArrayAsync(_accessTokenUrl).Result;
+                var _httpClient = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChat.ToString());
+                var _tat_result = _httpClient.GetByteArrayAsync(_accessTokenUrl).Result;
                 var _tat_content = Encoding.UTF8.GetString(_tat_result);
                 var _tat_dic = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(_tat_content);
 
@@ -649,8 +649,8 @@ namespace CYTANIX.BS.Dev.Services
                         .Replace("{state}", state);
 
                     //请求绝对地址
-                    var _httpClent1 = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChatUserInfo.ToString());
-                    var _tat_result1 = _httpClent1.GetByteArrayAsync(_userInfoUrl).Result;
+                    var _httpClient1 = _httpClientFactory.CreateClient(HttpClientEnum.TencentWeChatUserInfo.ToString());
+                    var _tat_result1 = _httpClient1.GetByteArrayAsync(_userInfoUrl).Result;
                     var _tat_content1 = Encoding.UTF8.GetString(_tat_result1);
                     var _hashtable = JsonUtilText.Deserialize<Dictionary<string, JsonElement>>(_tat_content1);
 
