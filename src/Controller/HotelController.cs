@@ -41,11 +41,10 @@ namespace CYTANIX.BS.Dev.Controller
         public ResultPager<dynamic> QueryDataByParamsElongBasis(string ownerId, string sysId, string mkey, string resField, string rmt)
         {
             var queryDic = RequestPFUtil.ConvertHTByReqFormOrParamsD(HttpContext);
-            var context = HttpContext;
             // Paging defaults to page 1 with 5 rows when a parameter is absent; a non-numeric
             // value makes Convert.ToInt32 throw, so the request fails instead of falling back to
             // the default.
-            var pagIng = new PagIng { PageIndex = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageIndex", context) ?? "1"), PageSize = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageSize", context) ?? "5") };
+            var pagIng = new PagIng { PageIndex = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageIndex", HttpContext) ?? "1"), PageSize = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageSize", HttpContext) ?? "5") };
             // Passes the whole request query and form as a dictionary along with the route
             // segments; filtering and field selection happen in the service.
             return _service.QueryDataByParamsElong(ownerId, sysId, mkey, resField, rmt, pagIng, queryDic);
@@ -67,8 +66,7 @@ namespace CYTANIX.BS.Dev.Controller
             // The "_ori" flag is added after the request is parsed, so it overrides any "_ori"
             // value the caller sent; the service uses it to select raw output.
             queryDic["_ori"] = true;
-            var context = HttpContext;
-            var pagIng = new PagIng { PageIndex = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageIndex", context) ?? "1"), PageSize = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageSize", context) ?? "5") };
+            var pagIng = new PagIng { PageIndex = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageIndex", HttpContext) ?? "1"), PageSize = Convert.ToInt32(RequestPFUtil.GetUrlOrFormParamValueByName("pageSize", HttpContext) ?? "5") };
             // rmt is accepted in the route but replaced with an empty string, and only Data is
             // returned, so paging totals are dropped from the response.
             return _service.QueryDataByParamsElong(ownerId, sysId, mkey, resField, string.Empty, pagIng, queryDic).Data;

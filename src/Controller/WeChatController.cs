@@ -25,7 +25,7 @@ public class WeChatController(WeChatService weChatService, IConfigurationBuilder
     [HttpPost("config/{ownerId}/{state}")]
     public async Task<ResultDetail<WeChatConfig>> GetWeChatConfigByWeChatAsync(string ownerId, string state, [FromBody] WeChatConfig body)
     {
-        return await _weChatService.GetWeChatConfigByWeChatAsync(ownerId, null, state, (body).Url);
+        return await _weChatService.GetWeChatConfigByWeChatAsync(ownerId, null, state, body.Url);
     }
 
     [HttpGet("ticket/{ownerId}/{state}")]

@@ -72,7 +72,7 @@ namespace CYTANIX.BS.Dev.Services
             // Written with the invariant culture, so the decimal separator is always a point.
             urlParm.Replace("{lng}", lng.ToString(CultureInfo.InvariantCulture));
             urlParm.Replace("{lat}", lat.ToString(CultureInfo.InvariantCulture));
-            urlParm.Replace("{ak}", ak.ToString());
+            urlParm.Replace("{ak}", ak);
             urlDev = urlParm.ToString();
             HttpClient http = null;
             // Only "baidu" and "tencent" get a client; any other provider value leaves http null

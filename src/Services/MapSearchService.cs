@@ -68,7 +68,7 @@ namespace CYTANIX.BS.Dev.Services
             }
             // {ak} is filled before {address}, so an address containing the literal text {ak} is
             // not expanded.
-            urlDev = urlDev.Replace("{root}", rootDev).Replace("{ak}", ak); ;
+            urlDev = urlDev.Replace("{root}", rootDev).Replace("{ak}", ak);
             var urlParm = new System.Text.StringBuilder();
             urlParm.Append(urlDev);
             urlParm.Replace("{address}", Uri.EscapeDataString(address));

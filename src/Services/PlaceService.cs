@@ -43,8 +43,8 @@ namespace CYTANIX.BS.Dev.Services
                     p.Telephone = jo.GetValue("telephone")?.ToString();
                     p.StreetId = jo.GetValue("street_id")?.ToString();
 
-                    p.Lng = Convert.ToDouble((jo["detail_info"]?["navi_location"]?["lng"] ?? jo["location"]?["lng"]));
-                    p.Lat = Convert.ToDouble((jo["detail_info"]?["navi_location"]?["lat"] ?? jo["location"]?["lat"]));
+                    p.Lng = Convert.ToDouble(jo["detail_info"]?["navi_location"]?["lng"] ?? jo["location"]?["lng"]);
+                    p.Lat = Convert.ToDouble(jo["detail_info"]?["navi_location"]?["lat"] ?? jo["location"]?["lat"]);
                     if (_mapService._coordType == "gcj02")
                     {
                         var lnglat = PositionMapUtil.ConvertLngLat(CoordinateType.GCJ02, p.Lng, p.Lat);
@@ -139,10 +139,6 @@ namespace CYTANIX.BS.Dev.Services
             {
                 throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "参数【query】值无效");
             }
-            if (string.IsNullOrEmpty(query))
-            {
-                throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "参数【query】值无效");
-            }
             if (lng == 0)
             {
                 throw new BizException(ErrorCodeConst.DEV_BAI_DU_55007.ErrorCode, "参数【lng】值无效");
@@ -159,7 +155,7 @@ namespace CYTANIX.BS.Dev.Services
             uri.Replace("{lng}", lng.ToString(CultureInfo.InvariantCulture));
             uri.Replace("{radius}",radius.ToString());
             uri.Replace("{pageSize}", pageSize.ToString());
-            uri.Replace("{pageIndex}", (pageIndex - 1).ToString()); ;
+            uri.Replace("{pageIndex}", (pageIndex - 1).ToString());
             url = uri.ToString();
             HttpClient client = null;
             if (provider == "baidu")
@@ -172,7 +168,7 @@ namespace CYTANIX.BS.Dev.Services
             }
             var json = JsonUtil.Deserialize<JObject>(Encoding.UTF8.GetString(client.GetByteArrayAsync(url).Result));
             var placeInfos = new List<PlaceInfo>();
-            var status = Convert.ToInt32((json.GetValue("status")?.ToString()));
+            var status = Convert.ToInt32(json.GetValue("status")?.ToString());
             if (status != 0)
             {
                 throw new BizException(status, json["message"].ToString());
@@ -181,12 +177,12 @@ namespace CYTANIX.BS.Dev.Services
             if (provider == "baidu")
             {
                 SetPlaceBaidu(result, json, ref placeInfos);
-                total = Convert.ToInt32((json.GetValue("total")?.ToString()));
+                total = Convert.ToInt32(json.GetValue("total")?.ToString());
             }
             else if (provider == "tencent")
             {
                 SetPlaceTencent(result, json, ref placeInfos);
-                total = Convert.ToInt32((json.GetValue("count")?.ToString()));
+                total = Convert.ToInt32(json.GetValue("count")?.ToString());
             }
             var locationLng = lng;
             var locationLat = lat;

@@ -295,8 +295,7 @@ namespace CYTANIX.BS.Dev.Services
                 providerKey = _configDev.GetValue<string>("providers:sms:provider");
                 _configDev = _configurationBuilderService.GetConfigurationDevProvider(ownerId, sysId, null, _accessor, providerKey);
             }
-            var providerKeyTL = providerKey;
-            if (string.IsNullOrEmpty(providerKeyTL))
+            if (string.IsNullOrEmpty(providerKey))
             {
                 throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:sms:provider】未配置");
             }
@@ -334,22 +333,22 @@ namespace CYTANIX.BS.Dev.Services
             #region 验证参数
             // Aliyun authenticates with appKey and appSecret; the other providers need an appId,
             // which Tencent parses as an integer.
-            if (providerKeyTL == "aliyun")
+            if (providerKey == "aliyun")
             {
-                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appKey")))
+                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKey + ":sms:appKey")))
                 {
-                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKeyTL + ":sms:appKey】未配置");
+                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKey + ":sms:appKey】未配置");
                 }
-                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appSecret")))
+                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKey + ":sms:appSecret")))
                 {
-                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKeyTL + ":sms:appSecret】未配置");
+                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKey + ":sms:appSecret】未配置");
                 }
             }
             else
             {
-                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appId")))
+                if (string.IsNullOrEmpty(_configDev.GetValue<string>("dev:" + providerKey + ":sms:appId")))
                 {
-                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKeyTL + ":sms:appId】未配置");
+                    throw new BizException(ErrorCodeConst.SMS_56000.ErrorCode, "【dev:" + providerKey + ":sms:appId】未配置");
                 }
             }
             foreach (var phoneNumber in phoneNumbers)
@@ -365,20 +364,20 @@ namespace CYTANIX.BS.Dev.Services
             var sr = new SmsResult { Data = new SmsInfo() };
             var sms = new SmsInfo
             {
-                Url = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:url"),
-                AppId = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appId"),
-                AppKey = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appKey"),
-                AppSecret = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:appSecret"),
-                SignId = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:signId"),
-                SmsSign = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:smsSign") ?? _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:smsSign"),
-                Second = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moduleKey}:second"),
-                SecondHt = _configDev.GetValue<int>($"dev:{providerKeyTL}:sms:{moduleKey}:secondHt"),
-                TemplateId = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:templateId"),
-                Multi = _configDev.GetValue<bool>($"dev:{providerKeyTL}:sms:{moduleKey}:multi"),
-                NationCode = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:nationCode"),
-                Content = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:content"),
-                Version = _configDev.GetValue<string>("dev:" + providerKeyTL + ":sms:version"),
-                Action = _configDev.GetValue<string>($"dev:{providerKeyTL}:sms:{moduleKey}:action")
+                Url = _configDev.GetValue<string>("dev:" + providerKey + ":sms:url"),
+                AppId = _configDev.GetValue<string>("dev:" + providerKey + ":sms:appId"),
+                AppKey = _configDev.GetValue<string>("dev:" + providerKey + ":sms:appKey"),
+                AppSecret = _configDev.GetValue<string>("dev:" + providerKey + ":sms:appSecret"),
+                SignId = _configDev.GetValue<string>("dev:" + providerKey + ":sms:signId"),
+                SmsSign = _configDev.GetValue<string>($"dev:{providerKey}:sms:{moduleKey}:smsSign") ?? _configDev.GetValue<string>("dev:" + providerKey + ":sms:smsSign"),
+                Second = _configDev.GetValue<int>($"dev:{providerKey}:sms:{moduleKey}:second"),
+                SecondHt = _configDev.GetValue<int>($"dev:{providerKey}:sms:{moduleKey}:secondHt"),
+                TemplateId = _configDev.GetValue<string>($"dev:{providerKey}:sms:{moduleKey}:templateId"),
+                Multi = _configDev.GetValue<bool>($"dev:{providerKey}:sms:{moduleKey}:multi"),
+                NationCode = _configDev.GetValue<string>($"dev:{providerKey}:sms:nationCode"),
+                Content = _configDev.GetValue<string>($"dev:{providerKey}:sms:{moduleKey}:content"),
+                Version = _configDev.GetValue<string>("dev:" + providerKey + ":sms:version"),
+                Action = _configDev.GetValue<string>($"dev:{providerKey}:sms:{moduleKey}:action")
             };
             // A zero from configuration means the key is missing; fall back to 300 seconds for the
             // code and throttle lifetime and 60 seconds for the displayed resend period.
@@ -445,15 +444,15 @@ namespace CYTANIX.BS.Dev.Services
             // Integer division: Second = 90 gives "1", and Second under 60 gives "0".
             var smsMinute = (sms.Second / 60).ToString();
 
-            if (providerKeyTL == "tencent")
+            if (providerKey == "tencent")
             {
                 SendVerifySmsTencent(verifyGuid, phoneNumbers, sr, sms, smsMinute, sms.SecondHt);
             }
-            else if (providerKeyTL == "vcomcn")
+            else if (providerKey == "vcomcn")
             {
                 SendVerifySmsVcomcn(verifyGuid, phoneNumbers, sr, sms, smsMinute, sms.SecondHt);
             }
-            else if (providerKeyTL == "aliyun")
+            else if (providerKey == "aliyun")
             {
                 SendVerifySmsAliyun(verifyGuid, phoneNumbers, sr, sms, smsMinute, sms.SecondHt);
             }

@@ -80,13 +80,12 @@ namespace CYTANIX.BS.Dev.Services
 
             string _timestamp = Convert.ToDouble(DateTimePFUtil.ToTimestampSecond(DateTimePFUtil.Now())).ToString("f0"); //时间戳
             string _noncestr = string.Join("", Guid.NewGuid().ToString().Split('-')).Substring(0, 16); //随机码
-            string _url = url;
 
             string[] arrayParameters = {
                 "timestamp=" + _timestamp,
                 "jsapi_ticket=" + responseWeChatTicket.Data.Ticket,
                 "noncestr=" + _noncestr,
-                "url=" + _url
+                "url=" + url
             };
 
             Array.Sort(arrayParameters);
