@@ -30,7 +30,7 @@ namespace CYTANIX.BS.Dev.Services
     {
         private readonly ILogger<WechatMiniService> _logger;
 
-        private Microsoft.Extensions.Configuration.IConfiguration _configDev;
+        private IConfiguration _configDev;
 
         public readonly IConfigurationBuilderProvider _configurationBuilderService;
         public readonly IHttpContextAccessor _accessor;
@@ -43,7 +43,7 @@ namespace CYTANIX.BS.Dev.Services
 
         public WechatMiniService(ICapPublisher capBus, WeChatSHA1Service weChatSHA1Service, IConfigurationBuilderProvider configurationBuilderService, DesService desRepository, ILogger<WechatMiniService> logger,
             IHttpClientFactory httpClientFactory,
-            Microsoft.Extensions.Configuration.IConfiguration config, IHttpContextAccessor accessor, ICache cache)
+            IConfiguration config, IHttpContextAccessor accessor, ICache cache)
         {
             _logger = logger;
             _accessor = accessor;
