@@ -223,18 +223,18 @@ namespace CYTANIX.BS.Dev.Services
             // index*1000. For example, pageIndex 3 gives folder "3000", and index 0 or no index
             // gives "000000000".
             string pageNameIndex = (pageIndex ?? string.Empty).PadRight(9, '0');
-            int pageIndexConver = 0;
+            int pageIndexConverted = 0;
             if (!string.IsNullOrEmpty(pageIndex))
             {
-                pageIndexConver = Convert.ToInt32(pageIndex);
+                pageIndexConverted = Convert.ToInt32(pageIndex);
             }
-            if (pageIndexConver > 0)
+            if (pageIndexConverted > 0)
             {
-                pageNameIndex = (pageIndexConver * 1000).ToString();
+                pageNameIndex = (pageIndexConverted * 1000).ToString();
             }
             // The loop stops when i reaches 49999, 99999 and so on, which caps one run at a given
             // position in the list. For example, starting at 0 it handles hotels 0 to 49998.
-            for (int i = pageIndexConver; i < xmlNodeList.Count; i++)
+            for (int i = pageIndexConverted; i < xmlNodeList.Count; i++)
             {
                 if (i % 50000 == 49999)
                     break;
